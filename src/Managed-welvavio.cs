@@ -4,6 +4,39 @@ using System.Runtime.InteropServices;
 namespace WELVAVIO
 {
     /// <summary>
+    /// Whether the display with a given EDID vendor and product id is connected.
+    /// </summary>
+    public enum welvavioDispStateType
+    {
+        welvavioDispState_Disconnected,
+        welvavioDispState_Connected,
+    }
+
+    /// <summary>
+    /// Where one eye's image lands: the adapter that drives the display, the eye's part of the
+    /// display and its rotation.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 8, CharSet = CharSet.Ansi)]
+    public struct welvavioDisplayInfo
+    {
+        public welvavioGraphicsLuid Luid;
+        public welvavioViewPort ViewPort;
+        public welvavioEyeRotateType Rotate;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4, CharSet = CharSet.Ansi)]
+    public struct welvavioEyeRenderInfo
+    {
+        public welvavioEyeType Eye;
+        public welvavioFovPort Fov;
+        public welvavioRecti DistortedViewport;
+        /// <summary>
+        /// The eye's pose relative to the head, as calcEyePoses takes it.
+        /// </summary>
+        public welvavioPosef HmdToEyePose;
+    }
+
+    /// <summary>
     /// The value counts quarter turns, so multiplying it by 90 gives the rotation in degrees.
     /// </summary>
     public enum welvavioEyeRotateType
