@@ -132,9 +132,8 @@ namespace WELVAVIO {
             if (size <= 1) return "";
             byte[] v = new byte[size];
             welvavio_int.getStringConfig(hmdh, key, v, size);
-            // The whole buffer is decoded as ASCII, so every byte the native side wrote ends up in
-            // the result.
-            return System.Text.Encoding.ASCII.GetString(v);
+            // The size counts the terminating zero, so only the characters before it are decoded.
+            return System.Text.Encoding.ASCII.GetString(v, 0, size - 1);
         }
 
         public welvavioResult setStringConfig(String key, String val) {
