@@ -77,7 +77,7 @@ namespace WELVAVIO {
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate welvavioResult GetFovTextureSize(IntPtr hmd, welvavioEyeType eye, welvavioFovPort fov, float pixelsPerDisplayPixel, ref welvavioSizei outSize);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void Projection(welvavioFovPort fov, float znear, float zfar, byte right_handed, ref welvavioMatrix4f outMat);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void OrthoSubProjection(welvavioMatrix4f projection, welvavioVector2f orthoScale, float orthoDistance, float hmdToEyeOffsetX, ref welvavioMatrix4f outMat);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void CalcEyePoses(welvavioPosef headPose, welvavioPosef[] hmdToEyePose, welvavioPosef[] outEyePoses);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void CalcEyePoses(welvavioPosef headPose, welvavioPosef[] hmdToEyePose, [In, Out] welvavioPosef[] outEyePoses);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate welvavioResult FlipHandedness(ref welvavioPosef inPose, ref welvavioPosef outPose);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate welvavioDispStateType GetDisplayState(uint edid_vid, uint edid_pid);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int GetClientCount();
