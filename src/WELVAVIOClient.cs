@@ -150,10 +150,10 @@ namespace WELVAVIO {
         }
 
         // welvavioMatrix4f
-        public void Matrix4f_Projection(welvavioFovPort fov, float znear, float zfar, bool right_handled, [In, Out] ref welvavioMatrix4f outMat)
+        public void Matrix4f_Projection(welvavioFovPort fov, float znear, float zfar, bool right_handed, [In, Out] ref welvavioMatrix4f outMat)
         {
             // The flag is passed to the native call as a byte, 1 for true and 0 for false.
-            welvavio_int.Matrix4f_Projection(fov, znear, zfar, right_handled ? (byte)1 : (byte)0, ref outMat);
+            welvavio_int.Matrix4f_Projection(fov, znear, zfar, right_handed ? (byte)1 : (byte)0, ref outMat);
         }
         public void Matrix4f_OrthoSubProjection([In] welvavioMatrix4f projection, 
                 [In] welvavioVector2f orthoScale,
