@@ -87,9 +87,9 @@ namespace WELVAVIO {
         {
             return welvavio_int.getTrackingOriginType(hmdh, ref outOrigin);
         }
-        public welvavioResult setTrackingOriginType(welvavioTrackingOrigin outOrigin)
+        public welvavioResult setTrackingOriginType(welvavioTrackingOrigin origin)
         {
-            return welvavio_int.setTrackingOriginType(hmdh, outOrigin);
+            return welvavio_int.setTrackingOriginType(hmdh, origin);
         }
         public welvavioResult recenterTrackingOrigin()
         {
