@@ -249,8 +249,8 @@ namespace WELVAVIO
         public welvavioVector3f AngularAcceleration;
         public welvavioVector3f LinearAcceleration;
         /// <summary>
-        /// The double sits after 13 floats (52 bytes) of pose and velocity data; with Pack = 8 the
-        /// runtime inserts 4 bytes before it to reach offset 56.
+        /// The double sits after 19 floats (76 bytes) of pose and velocity data; with Pack = 8 the
+        /// runtime inserts 4 bytes before it to reach offset 80.
         /// </summary>
         public double TimeInSeconds;
         public uint StatusFlags;
