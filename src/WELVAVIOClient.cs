@@ -133,7 +133,7 @@ namespace WELVAVIO {
             byte[] v = new byte[size];
             welvavio_int.getStringConfig(hmdh, key, v, size);
             // The size counts the terminating zero, so only the characters before it are decoded.
-            return System.Text.Encoding.ASCII.GetString(v, 0, size - 1);
+            return Encoding.ASCII.GetString(v, 0, size - 1);
         }
 
         public welvavioResult setStringConfig(String key, String val) {
